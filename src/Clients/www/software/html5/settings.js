@@ -1,0 +1,2 @@
+W.lang = "en";
+W.toolbarVisible = 1;
