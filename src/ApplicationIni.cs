@@ -85,14 +85,14 @@ namespace Api
                 .Select(section => section.SectionName)
                 .ToList();
 
-            // Entfernen Sie die gefundenen Abschnitte
-            for (int i = 0; i < sectionsToRemove.Count(); i++)
+            // Entfernen Sie die gefundenen Abschnitte und schreiben Sie die Änderungen zurück in die Datei
+            AppControlIni.Modify(data =>
             {
-                appIni.Data.Sections.RemoveSection(sectionsToRemove.ElementAt(i));
-            }
-
-            // Schreiben Sie die Änderungen zurück in die Datei
-            appIni.Write();
+                for (int i = 0; i < sectionsToRemove.Count(); i++)
+                {
+                    data.Sections.RemoveSection(sectionsToRemove.ElementAt(i));
+                }
+            });
         }
 
         // Hilfsmethode zum Hinzufügen von Apps zur Konfigurationsdatei

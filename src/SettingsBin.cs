@@ -76,7 +76,7 @@ namespace Api
         {
             // Search for key-value pairs in the form of
             // key=value
-            string regex = @"^([A-Za-z0-9_]+?)=([^\r]+)\r?$";
+            string regex = @"^([A-Za-z0-9_]+?)=([^\r\n]+)\r?$";
 
             var fileContent = File.ReadAllText(FilePath);
             var matches = Regex.Matches(fileContent, regex, RegexOptions.Multiline);

@@ -44,7 +44,7 @@ namespace Api
         {
             if(Settings.TryGetValue(key, out string currentValue))
             {
-                var updateValue = !value.Trim('\"').Equals(value) ? $"\"{value}\"" : value;
+                var updateValue = !currentValue.Trim('\"').Equals(currentValue) ? $"\"{value.Trim('\"')}\"" : value;
 
                 // Simple key=value replacement
                 var oldValue = $"W.{key} = {currentValue}";
@@ -57,7 +57,7 @@ namespace Api
             {
                 Settings.Add(key, value);
 
-                FileContent += Environment.NewLine + $"W.{key} = {value}";
+                FileContent += Environment.NewLine + $"W.{key} = {value};";
             }
         }
 

@@ -388,9 +388,39 @@ namespace Api.Applications.Repository
             return associatedItem;
         }
 
+        /// <summary>
+        /// The users and groups of the applications that the folder holds (UpdateIni gives them
+        /// all the same ones). An unknown or empty folder gives an empty list.
+        /// </summary>
         internal List<Assignment> GetAssignementsOfFolder(string folderName)
         {
-            return null;
+            List<Assignment> assignments = new List<Assignment>();
+            PublishedItem virtualFolder;
+            PublishedFolder folder;
+            if (string.IsNullOrEmpty(folderName) || !_items.TryGetValue(GetFolderKey(folderName), out virtualFolder) ||
+                (folder = virtualFolder as PublishedFolder) == null)
+            {
+                return assignments;
+            }
+
+            foreach (string appN in folder.ContainedApplicationSectionNames)
+            {
+                PublishedItem item;
+                if (_items.TryGetValue(appN, out item))
+                {
+                    IEnumerable<Assignment> itemAssignments = item.Users.Select(user => new Assignment() { Name = user, Type = AssignmentType.User })
+                        .Concat(item.Groups.Select(group => new Assignment() { Name = group, Type = AssignmentType.Group }));
+                    foreach (Assignment assignment in itemAssignments)
+                    {
+                        if (!assignments.Contains(assignment))
+                        {
+                            assignments.Add(assignment);
+                        }
+                    }
+                }
+            }
+
+            return assignments;
         }
 
         // add a new application to Ini File and repository
