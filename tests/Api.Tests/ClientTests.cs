@@ -1,0 +1,85 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Api.WebSocket.Messages;
+using Api.WebSocket.Models;
+using Xunit;
+
+namespace Api.Tests
+{
+    /// <summary>
+    /// Runs the Client against the stand-in publishing server (stubs/PublishingServer), built beside the tests
+    /// </summary>
+    public class ClientTests : IDisposable
+    {
+        private readonly Process stub;
+        private readonly Server server = new Server { Name = "stub", Hostname = "127.0.0.1", Key = "secret" };
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "api-browse-" + Guid.NewGuid().ToString("N"));
+
+        public ClientTests()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            server.ApiPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            string stubPath = Path.Combine(Path.GetDirectoryName(typeof(ClientTests).Assembly.Location), "PublishingServer", "PublishingServer.dll");
+            stub = new Process { StartInfo = new ProcessStartInfo("dotnet", $"\"{stubPath}\" {server.ApiPort} {server.Key}") { UseShellExecute = false, RedirectStandardOutput = true } };
+            var listening = new ManualResetEventSlim();
+            stub.OutputDataReceived += (sender, line) => { if (line.Data?.StartsWith("Listening") == true) listening.Set(); };
+            stub.Start();
+            stub.BeginOutputReadLine();
+            Assert.True(listening.Wait(30000), "the stand-in server did not start");
+
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            File.WriteAllText(Path.Combine(folder, "a.txt"), "abc");
+            File.WriteAllText(Path.Combine(folder, "b.log"), "");
+        }
+
+        public void Dispose()
+        {
+            stub.Kill();
+            stub.Dispose();
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public async Task The_client_browses_the_drives_and_a_folder_of_the_server()
+        {
+            Assert.True(Client.TryCreateClient(server, out Client client));
+            using (client)
+            {
+                Assert.True(client.TrySendMessage(new DriveRequestMessage()));
+                Assert.True(client.TrySendMessage(new DirectoryContentRequestMessage { DirectoryPath = folder }));
+
+                var drives = Assert.IsType<DriveMessage>(await client.ReceiveMessageAsync());
+                Assert.Contains(Path.GetPathRoot(folder), drives.DriveLetters);
+                var content = Assert.IsType<DirectoryContentMessage>(await client.ReceiveMessageAsync());
+                Assert.True(content.DirectoryExists);
+                Assert.Equal(folder, content.DirectoryPath);
+                Assert.Equal(new[] { "a.txt", "b.log" }, content.Files.Select(file => file.Name).OrderBy(name => name));
+                Assert.Equal(3, content.Files.Single(file => file.Name == "a.txt").Size);
+                Assert.Equal("sub", Assert.Single(content.Folders).Name);
+                Assert.False(content.Folders.Single().ContainsFolder);
+
+                await client.CloseAsync();
+                Assert.Null(await client.ReceiveMessageAsync());
+                Assert.False(client.TrySendMessage(new DriveRequestMessage()));
+            }
+        }
+
+        [Fact]
+        public void A_server_without_key_gives_no_client()
+        {
+            server.Key = string.Empty;
+
+            Assert.False(Client.TryCreateClient(server, out Client client));
+            Assert.Null(client);
+        }
+    }
+}
