@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -8,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Api.WebSocket.Messages;
 using Api.WebSocket.Models;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Api.Tests
@@ -18,6 +20,7 @@ namespace Api.Tests
     public class ClientTests : IDisposable
     {
         private readonly Process stub;
+        private readonly ConcurrentQueue<string> stubOutput = new ConcurrentQueue<string>();
         private readonly Server server = new Server { Name = "stub", Hostname = "127.0.0.1", Key = "secret" };
         private readonly string folder = Path.Combine(Path.GetTempPath(), "api-browse-" + Guid.NewGuid().ToString("N"));
 
@@ -31,7 +34,11 @@ namespace Api.Tests
             string stubPath = Path.Combine(Path.GetDirectoryName(typeof(ClientTests).Assembly.Location), "PublishingServer", "PublishingServer.dll");
             stub = new Process { StartInfo = new ProcessStartInfo("dotnet", $"\"{stubPath}\" {server.ApiPort} {server.Key}") { UseShellExecute = false, RedirectStandardOutput = true } };
             var listening = new ManualResetEventSlim();
-            stub.OutputDataReceived += (sender, line) => { if (line.Data?.StartsWith("Listening") == true) listening.Set(); };
+            stub.OutputDataReceived += (sender, line) =>
+            {
+                stubOutput.Enqueue(line.Data);
+                if (line.Data?.StartsWith("Listening") == true) listening.Set();
+            };
             stub.Start();
             stub.BeginOutputReadLine();
             Assert.True(listening.Wait(30000), "the stand-in server did not start");
@@ -80,6 +87,27 @@ namespace Api.Tests
 
             Assert.False(Client.TryCreateClient(server, out Client client));
             Assert.Null(client);
+        }
+
+        [Fact]
+        public void ReloadWebServerSettings_calls_the_web_server_at_HTTPPort()
+        {
+            Product.RegWrite("HKEY_LOCAL_MACHINE\\SOFTWARE\\Digital River", "HTTPPort", server.ApiPort, RegistryValueKind.DWord);
+            try
+            {
+                SettingsBin.ReloadWebServerSettings(true);
+            }
+            finally
+            {
+                Registry.LocalMachine.OpenSubKey("SOFTWARE\\Digital River", true).DeleteValue("HTTPPort");
+            }
+
+            var watch = Stopwatch.StartNew();
+            while (!stubOutput.Any(line => line?.Contains("settings.bin reload requested") == true) && watch.ElapsedMilliseconds < 5000)
+            {
+                Thread.Sleep(50);
+            }
+            Assert.Contains(stubOutput, line => line?.Contains("settings.bin reload requested") == true);
         }
     }
 }
