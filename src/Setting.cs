@@ -34,7 +34,7 @@ namespace Api
         public string Description => Lang.Translate("SettingsDefs", Name + "--description").Replace("%PRODUCT%", Product.Name);
 
         private readonly static ILog log = LogManager.GetLogger("Setting");
-        internal readonly static string SettingsListIniPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "settingslist.ini");
+        internal readonly static string SettingsListIniPath = Path.Combine(Product.ProductPath, "settingslist.ini");
 
         public static List<Setting> GetAll()
         {
