@@ -26,6 +26,8 @@ namespace Api
         private FileIniDataParser parser;
         internal IniData Data;
         private readonly string _appControlIniFilePath;
+        // Data as last loaded from or saved to the file, so Write can tell what was removed since
+        private IniData _loadedData;
 
         // =============================================================================
         // CMDLINE ESCAPING FOR AUTOIT COMPATIBILITY
@@ -120,9 +122,8 @@ namespace Api
             _appControlIniFilePath = filePath;
             try
             {
+                // ParseFile unescapes the cmdline values (strips AutoIT doubled quotes)
                 ParseFile(allowBadlyFormatedFile);
-                // Unescape cmdline values after loading (strips AutoIT doubled quotes)
-                UnescapeAllCmdLines();
             }
             catch (Exception)
             {
@@ -134,7 +135,6 @@ namespace Api
                         PerformClean(_appControlIniFilePath);
                     }
                     ParseFile(allowBadlyFormatedFile);
-                    UnescapeAllCmdLines();
                 }
                 catch (Exception ex2)
                 {
@@ -182,6 +182,7 @@ namespace Api
             
             // Unescape cmdline values after loading
             UnescapeAllCmdLines();
+            _loadedData = (IniData)Data.Clone();
         }
 
         /// <summary>
@@ -279,9 +280,12 @@ namespace Api
                 {
                     File.Move(tempPath, _appControlIniFilePath);
                 }
+                _loadedData = (IniData)Data.Clone();
             }
             finally
             {
+                // Data keeps the values as read, so a later save does not escape them twice
+                UnescapeAllCmdLines();
                 // Removes a leftover temp file when writing or replacing fails. Errors while
                 // deleting are ignored so the original exception is kept.
                 if (File.Exists(tempPath))
@@ -302,14 +306,14 @@ namespace Api
         private DialogResult ShowError(string message, string title)
         {
             // Any loaded assembly whose name contains "test" switches to console output and
-            // returns Retry without showing a dialog.
+            // returns Cancel without showing a dialog, so no save is retried without a user.
             bool isTest = AppDomain.CurrentDomain.GetAssemblies()
                 .Any(a => a.FullName.ToLowerInvariant().Contains("test"));
             
             if (isTest)
             {
                 Console.WriteLine($"[ERROR] {title}: {message}");
-                return DialogResult.Retry;
+                return DialogResult.Cancel;
             }
 
             return MessageBox.Show(message, title, MessageBoxButtons.RetryCancel, MessageBoxIcon.Exclamation);
@@ -347,8 +351,9 @@ namespace Api
                         // REPLAY phase: Load latest from disk and reapply modifications
                         ReloadFileData();
 
-                        // Overlays the snapshot on the freshly loaded data. Sections and keys are
-                        // only added or overwritten here.
+                        // Overlays the snapshot on the freshly loaded data: sections and keys are
+                        // added or overwritten here, and those removed since the last load are
+                        // removed again below.
                         foreach (string sectionName in currentModifications.Keys)
                         {
                             if (!Data.Sections.ContainsSection(sectionName))
@@ -359,6 +364,23 @@ namespace Api
                             foreach (var kvp in currentModifications[sectionName])
                             {
                                 Data[sectionName][kvp.Key] = kvp.Value;
+                            }
+                        }
+
+                        foreach (var section in _loadedData.Sections)
+                        {
+                            if (!currentModifications.ContainsKey(section.SectionName))
+                            {
+                                Data.Sections.RemoveSection(section.SectionName);
+                                continue;
+                            }
+
+                            foreach (var key in section.Keys)
+                            {
+                                if (!currentModifications[section.SectionName].ContainsKey(key.KeyName))
+                                {
+                                    Data[section.SectionName].RemoveKey(key.KeyName);
+                                }
                             }
                         }
 

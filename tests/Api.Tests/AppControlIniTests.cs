@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Api.Tests
@@ -50,6 +52,34 @@ namespace Api.Tests
             Assert.Contains("cmdline=\"\"/opt/my app/run\"\"", ProductFiles.ReadAppControlIni());
             Assert.Equal("\"/opt/my app/run\"", new AppControlIni().Data["App1"]["cmdline"]);
         }
+
+#pragma warning disable CS0618 // Write is obsolete, but still called by the repository and AddApps
+        [Fact]
+        public void Write_removes_the_sections_and_keys_removed_in_memory_and_keeps_those_added_to_the_file()
+        {
+            ProductFiles.WriteAppControlIni("[App6]\nappname=A\npath=/a\n[App7]\nappname=B\n");
+            var ini = new AppControlIni();
+            AppControlIni.Modify(data => data.Sections.AddSection("App8"));
+
+            ini.Data.Sections.RemoveSection("App7");
+            ini.Data["App6"].RemoveKey("path");
+            ini.Write();
+
+            var saved = new AppControlIni().Data;
+            Assert.False(saved.Sections.ContainsSection("App7"));
+            Assert.False(saved["App6"].ContainsKey("path"));
+            Assert.True(saved.Sections.ContainsSection("App8"));
+        }
+
+        [Fact]
+        public void Write_gives_up_on_an_error_when_no_user_can_answer()
+        {
+            var ini = new AppControlIni();
+            File.Delete(Product.AppControlIniFilePath);
+
+            Assert.True(Task.Run(() => ini.Write()).Wait(10000));
+        }
+#pragma warning restore CS0618
 
         [Fact]
         public void Cmdline_escaping_leaves_unquoted_and_lone_quote_values()
