@@ -53,6 +53,17 @@ namespace Api.Tests
         }
 
         [Fact]
+        public void TrySetIniValue_keeps_a_quoted_cmdline_as_set_through_later_writes()
+        {
+            Assert.True(repository.TrySetIniValue("App6", "cmdline", "\"/opt/my app/run\""));
+            Assert.True(repository.TrySetIniValue("App6", "startup", "/opt"));
+
+            Assert.True(repository.TryGetIniValue("App6", "cmdline", out string cmdline));
+            Assert.Equal("\"/opt/my app/run\"", cmdline);
+            Assert.Equal("\"/opt/my app/run\"", IniValue(6, "cmdline"));
+        }
+
+        [Fact]
         public void Update_of_an_application_writes_it_and_reindexes_its_users()
         {
             var calc = new PublishedApplication((PublishedApplication)repository.Items["App8"]) { Name = "Calculator" };
@@ -112,6 +123,22 @@ namespace Api.Tests
             Assert.Equal("Calc", IniValue(6, "appname"));
             Assert.Equal("Editor", IniValue(7, "appname"));
             Assert.Equal("Viewer", IniValue(8, "appname"));
+        }
+
+        [Fact]
+        public void Reorder_above_a_folder_takes_its_lowest_application_number()
+        {
+            ProductFiles.WriteAppControlIni("[App6]\nappname=Calc\n[App7]\nappname=Editor\nfolder=Tools\n[App8]\nappname=Notes\n");
+            repository.Reload();
+            var tools = (PublishedFolder)repository.Items[PublishedItemRepository.GetFolderKey("Tools")];
+            tools.ContainedApplicationSectionNames.Add("App6");
+            repository.Update(tools);
+
+            repository.Reorder(new List<SectionObject> { new SectionObject { Name = "App8", Type = SectionObjectType.Application } },
+                               new SectionObject { Name = "Tools", Type = SectionObjectType.Folder }, -1);
+
+            Assert.Equal("Notes", IniValue(6, "appname"));
+            Assert.Equal("Calc", IniValue(7, "appname"));
         }
     }
 }

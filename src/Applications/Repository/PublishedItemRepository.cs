@@ -1014,12 +1014,12 @@ namespace Api.Applications.Repository
                 if (direction >= 0)
                 {
                     // A direction of zero is treated the same as a positive (bottom) direction.
-                    referenceIndex = min.Last();
+                    referenceIndex = min.Max();
                 }
                 // if asked direction is top, reference is the first application of the folder
                 else
                 {
-                    referenceIndex = min.First();
+                    referenceIndex = min.Min();
                 }
             }
             else
