@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Api.WebSocket.Messages;
@@ -78,6 +79,17 @@ namespace Api.Tests
                 Assert.Null(await client.ReceiveMessageAsync());
                 Assert.False(client.TrySendMessage(new DriveRequestMessage()));
             }
+        }
+
+        [Fact]
+        public void Disposing_a_client_ends_its_sending_thread()
+        {
+            Assert.True(Client.TryCreateClient(server, out Client client));
+            var sendingThread = (Thread)typeof(Client).GetField("_sendingThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
+
+            client.Dispose();
+
+            Assert.True(sendingThread.Join(5000));
         }
 
         [Fact]

@@ -372,6 +372,8 @@ namespace Api.WebSocket.Models
             {
                 if (disposing)
                 {
+                    // Ends the sending thread, which waits in Take until this token is cancelled.
+                    _sendCancellationTokenSource.Cancel();
                     if (_socket != null)
                     {
                         // The socket is disposed before Abort is called.
