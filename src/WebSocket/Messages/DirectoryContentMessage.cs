@@ -92,8 +92,8 @@ namespace Api.WebSocket.Messages
 
             DirectoryInfo directoryInfo = new DirectoryInfo(path);
             // The trailing backslash is trimmed so the full name matches paths without one; e.g.
-            // "C:\Temp\" becomes "C:\Temp".
-            directoryContentMessage.DirectoryPath = directoryInfo.FullName.TrimEnd('\\');
+            // "C:\Temp\" becomes "C:\Temp". A drive root such as "C:\" keeps it.
+            directoryContentMessage.DirectoryPath = directoryInfo.Parent == null ? directoryInfo.FullName : directoryInfo.FullName.TrimEnd('\\');
             directoryContentMessage.DirectoryExists = true;
 
             try
@@ -103,46 +103,54 @@ namespace Api.WebSocket.Messages
                 {
                     foreach (string subFilePath in GetSubFiles(directoryInfo.FullName))
                     {
-                        FileInfo fileInfo = new FileInfo(subFilePath);
+                        try
+                        {
+                            FileInfo fileInfo = new FileInfo(subFilePath);
 
-                        /*~~Icon~~*/
-                        FileModel file = null;
-                        // Files whose icon is not yet known go out without one; their paths are
-                        // returned so the icon can be sent later.
-                        if (!IconManager.Instance.TryGetFileWithIcon(fileInfo.FullName, out FileModel fileWithIcon))
-                        {
-                            file = new FileModel()
+                            /*~~Icon~~*/
+                            FileModel file = null;
+                            // Files whose icon is not yet known go out without one; their paths are
+                            // returned so the icon can be sent later.
+                            if (!IconManager.Instance.TryGetFileWithIcon(fileInfo.FullName, out FileModel fileWithIcon))
                             {
-                                Name = fileInfo.Name,
-                                WorkingDirectory = Path.GetDirectoryName(fileInfo.FullName),
-                                LastWriteTimeUtc = fileInfo.LastWriteTimeUtc,
-                                Size = fileInfo.Length,
-                                Extension = fileInfo.Extension,
-                                Description = IconManager.GetFileDescription(fileInfo.FullName),
-                            };
-                            fileWithoutIconPaths.Add(fileInfo.FullName);
-                        }
-                        else
-                        {
-                            // A copy is made because the Base64 data is cleared below and must
-                            // stay intact in the icon manager.
-                            file = new FileModel(fileWithIcon);
-                        }
-
-                        // Identical icons are sent once: each file keeps only the SHA-256 key and
-                        // the data sits in IconShasToBase64IconData.
-                        if (!string.IsNullOrEmpty(file.Base64IconData))
-                        {
-                            string sha = IconManager.GetSha256(file.Base64IconData);
-                            if (!directoryContentMessage.IconShasToBase64IconData.ContainsKey(sha))
-                            {
-                                directoryContentMessage.IconShasToBase64IconData.Add(sha, file.Base64IconData);
+                                file = new FileModel()
+                                {
+                                    Name = fileInfo.Name,
+                                    WorkingDirectory = Path.GetDirectoryName(fileInfo.FullName),
+                                    LastWriteTimeUtc = fileInfo.LastWriteTimeUtc,
+                                    Size = fileInfo.Length,
+                                    Extension = fileInfo.Extension,
+                                    Description = IconManager.GetFileDescription(fileInfo.FullName),
+                                };
+                                fileWithoutIconPaths.Add(fileInfo.FullName);
                             }
-                            file.Base64IconData = null;
-                            file.Sha256IconData = sha;
-                        }
+                            else
+                            {
+                                // A copy is made because the Base64 data is cleared below and must
+                                // stay intact in the icon manager.
+                                file = new FileModel(fileWithIcon);
+                            }
 
-                        directoryContentMessage.Files.Add(file);
+                            // Identical icons are sent once: each file keeps only the SHA-256 key and
+                            // the data sits in IconShasToBase64IconData.
+                            if (!string.IsNullOrEmpty(file.Base64IconData))
+                            {
+                                string sha = IconManager.GetSha256(file.Base64IconData);
+                                if (!directoryContentMessage.IconShasToBase64IconData.ContainsKey(sha))
+                                {
+                                    directoryContentMessage.IconShasToBase64IconData.Add(sha, file.Base64IconData);
+                                }
+                                file.Base64IconData = null;
+                                file.Sha256IconData = sha;
+                            }
+
+                            directoryContentMessage.Files.Add(file);
+                        }
+                        catch (Exception ex)
+                        {
+                            // A file deleted or locked since it was listed is logged and left out.
+                            log.Error("Couldn't read file [path: " + subFilePath + "]", ex);
+                        }
                     }
                 }
                 /*~~Folders~~*/
@@ -177,17 +185,19 @@ namespace Api.WebSocket.Messages
             try
             {
                 // Each MoveNext is wrapped on its own so one unreadable entry is logged and
-                // skipped without ending the listing.
+                // skipped without ending the listing; an enumerator that keeps failing ends it.
                 using (var enumerator = Directory.EnumerateDirectories(directoryPath).GetEnumerator())
                 {
                     bool enumerating = true;
+                    bool failedBefore = false;
                     while (enumerating)
                     {
                         try
                         {
-                            // If MoveNext keeps throwing, enumerating stays true and the loop
-                            // tries again.
+                            // After a failed MoveNext the loop tries once more; a second
+                            // failure in a row ends the listing.
                             enumerating = enumerator.MoveNext();
+                            failedBefore = false;
                             if (!enumerating)
                             {
                                 break;
@@ -199,6 +209,8 @@ namespace Api.WebSocket.Messages
                         catch (Exception ex)
                         {
                             log.Error("Couldn't retrieve folder", ex);
+                            enumerating = !failedBefore;
+                            failedBefore = true;
                         }
                     }
                 }
@@ -222,15 +234,17 @@ namespace Api.WebSocket.Messages
             try
             {
                 // Each MoveNext is wrapped on its own so one unreadable entry is logged and
-                // skipped without ending the listing.
+                // skipped without ending the listing; an enumerator that keeps failing ends it.
                 using (var enumerator = Directory.EnumerateFiles(directoryPath).GetEnumerator())
                 {
                     bool enumerating = true;
+                    bool failedBefore = false;
                     while (enumerating)
                     {
                         try
                         {
                             enumerating = enumerator.MoveNext();
+                            failedBefore = false;
                             if (!enumerating)
                             {
                                 break;
@@ -242,6 +256,8 @@ namespace Api.WebSocket.Messages
                         catch (Exception ex)
                         {
                             log.Error("Couldn't retrieve file", ex);
+                            enumerating = !failedBefore;
+                            failedBefore = true;
                         }
                     }
                 }
