@@ -20,7 +20,10 @@ namespace Api
         {
             try
             {
-                return GetIconBytes(Icon.ExtractAssociatedIcon(filePath)); 
+                using (Icon icon = Icon.ExtractAssociatedIcon(filePath))
+                {
+                    return GetIconBytes(icon);
+                }
             }
             catch (Exception ex)
             {
@@ -52,8 +55,7 @@ namespace Api
         private static byte[] GetIconBytes(Icon icon)
         {
             // Converts the ico into an array of bytes to modify
-            Bitmap bitmap = icon.ToBitmap();
-
+            using (Bitmap bitmap = icon.ToBitmap())
             using (MemoryStream iconStream = new MemoryStream())
             {
                 // Place a generic 22 byte long header at the start of the file,

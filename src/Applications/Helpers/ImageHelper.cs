@@ -35,9 +35,10 @@ namespace Api.Applications.Helpers
         public static Icon IconFromImage(Image img, int maxWidth = 512, int maxHeight = 512)
         {
             // Only oversized images are scaled down; smaller ones are stored at their own size.
+            Image resizedImg = null;
             if (img.Width > maxWidth || img.Height > maxHeight)
             {
-                img = ResizeImage(img, maxWidth, maxHeight);
+                img = resizedImg = ResizeImage(img, maxWidth, maxHeight);
             }
             var ms = new MemoryStream();
             var bw = new BinaryWriter(ms);
@@ -47,11 +48,11 @@ namespace Api.Applications.Helpers
             bw.Write((short)1);   // 4 : number of images
             // Image directory
             int w = img.Width;
-            // Widths above 255 do not fit in a byte, so the default cap of 512 can produce an
-            // entry the reader sees with a wrong size.
-            bw.Write((byte)w);    // 0 : as with BMP, 256 would be 0
+            // Sizes above 255 do not fit in a byte: they are written as 0, and the reader takes
+            // the real size from the PNG.
+            bw.Write((byte)(w >= 256 ? 0 : w));    // 0 : as with BMP, 256 would be 0
             int h = img.Height;
-            bw.Write((byte)h);    // 1 : as with BMP, 256 would be 0
+            bw.Write((byte)(h >= 256 ? 0 : h));    // 1 : as with BMP, 256 would be 0
             bw.Write((byte)0);    // 2 : color palette, no color palette
             bw.Write((byte)0);    // 3 : reserved
             bw.Write((short)0);   // 4 : color planes, 0 or 1 = 1 bit depth
@@ -65,6 +66,7 @@ namespace Api.Applications.Helpers
             bw.Write(imageOffset); // 12: image offset
                                    // Image data - in this case save our PNG to the file.
             img.Save(ms, ImageFormat.Png);
+            resizedImg?.Dispose();
             // The PNG is the last thing written, so its length is the stream end minus the offset
             // where it began.
             int imageSize = (int)ms.Position - imageOffset;

@@ -168,13 +168,19 @@ namespace Api.Applications.Repository
                     {
                         if (iconPath.EndsWith(".ico"))
                         {
-                            // The icon is cloned before the temporary instance goes out of use.
-                            this.icon = (Icon)new Icon(iconPath).Clone();
+                            // The icon is cloned before the temporary instance is disposed.
+                            using (Icon fileIcon = new Icon(iconPath))
+                            {
+                                this.icon = (Icon)fileIcon.Clone();
+                            }
                         }
                         else if (iconPath.EndsWith(".png") || iconPath.EndsWith(".jpg") || iconPath.EndsWith(".jpeg") || iconPath.EndsWith(".bmp") || iconPath.EndsWith(".gif"))
                         {
                             // Image files are converted into a 512 by 512 icon.
-                            this.icon = ImageHelper.IconFromImage(Image.FromFile(iconPath), 512, 512);
+                            using (Image image = Image.FromFile(iconPath))
+                            {
+                                this.icon = ImageHelper.IconFromImage(image, 512, 512);
+                            }
                         }
                         else
                         {
