@@ -104,8 +104,8 @@ namespace Api
             }
         }
 
-        internal AppControlIni(string testFilePath, bool allowBadlyFormatedFile = false)
-            : this(allowBadlyFormatedFile, testFilePath)
+        internal AppControlIni(string filePath, bool allowBadlyFormatedFile = false)
+            : this(allowBadlyFormatedFile, filePath)
         { }
 
         internal AppControlIni(bool allowBadlyFormatedFile = false)
