@@ -1008,18 +1008,18 @@ namespace Api.Applications.Repository
                 }
 
                 // get the AppN values of the folder's applications
-                IEnumerable<int> min = from appN in folder.ContainedApplicationSectionNames select int.Parse(appN.Substring(3));
+                IEnumerable<int> appNumbers = from appN in folder.ContainedApplicationSectionNames select int.Parse(appN.Substring(3));
 
                 // if asked direction is bottom, reference is the last application of the folder
                 if (direction >= 0)
                 {
                     // A direction of zero is treated the same as a positive (bottom) direction.
-                    referenceIndex = min.Max();
+                    referenceIndex = appNumbers.Max();
                 }
                 // if asked direction is top, reference is the first application of the folder
                 else
                 {
-                    referenceIndex = min.Min();
+                    referenceIndex = appNumbers.Min();
                 }
             }
             else
