@@ -60,34 +60,34 @@ namespace Api
             {
                 // Place a generic 22 byte long header at the start of the file,
                 // this was reverse engineered from inspecting the bytes (overkill?)
-                iconStream.WriteByte((byte)0);
-                iconStream.WriteByte((byte)0);
-                iconStream.WriteByte((byte)1);
-                iconStream.WriteByte((byte)0);
+                iconStream.WriteByte(0);
+                iconStream.WriteByte(0);
+                iconStream.WriteByte(1);
+                iconStream.WriteByte(0);
 
-                iconStream.WriteByte((byte)1);
-                iconStream.WriteByte((byte)0);
+                iconStream.WriteByte(1);
+                iconStream.WriteByte(0);
                 // The sizes are cast to byte, so a 256-pixel side is stored as 0.
                 iconStream.WriteByte((byte)bitmap.Width);
                 iconStream.WriteByte((byte)bitmap.Height);
 
-                iconStream.WriteByte((byte)0);
-                iconStream.WriteByte((byte)0);
-                iconStream.WriteByte((byte)0);
-                iconStream.WriteByte((byte)0);
+                iconStream.WriteByte(0);
+                iconStream.WriteByte(0);
+                iconStream.WriteByte(0);
+                iconStream.WriteByte(0);
 
-                iconStream.WriteByte((byte)32);
-                iconStream.WriteByte((byte)0);
-                iconStream.WriteByte((byte)0);
-                iconStream.WriteByte((byte)0);
+                iconStream.WriteByte(32);
+                iconStream.WriteByte(0);
+                iconStream.WriteByte(0);
+                iconStream.WriteByte(0);
 
-                iconStream.WriteByte((byte)0);
-                iconStream.WriteByte((byte)0);
-                iconStream.WriteByte((byte)22);
-                iconStream.WriteByte((byte)0);
+                iconStream.WriteByte(0);
+                iconStream.WriteByte(0);
+                iconStream.WriteByte(22);
+                iconStream.WriteByte(0);
 
-                iconStream.WriteByte((byte)0);
-                iconStream.WriteByte((byte)0);
+                iconStream.WriteByte(0);
+                iconStream.WriteByte(0);
 
                 // Saves the image within the bitmap into the file in the default (big endian) format
                 bitmap.Save(iconStream, ImageFormat.Png);
