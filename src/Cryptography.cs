@@ -25,13 +25,13 @@ namespace Api
             try
             {
                 //Will store the PIN code bytes
-                byte[] intStorage = Encoding.UTF8.GetBytes(pinCode);
+                byte[] pinCodeBytes = Encoding.UTF8.GetBytes(pinCode);
 
                 //Handles the hashing process
                 using (SHA256CryptoServiceProvider sha = new SHA256CryptoServiceProvider())
                 {
-                    // Compute the hash of "intStorage"
-                    var sha256_hash = sha.ComputeHash(intStorage);
+                    // Compute the hash of "pinCodeBytes"
+                    var sha256_hash = sha.ComputeHash(pinCodeBytes);
 
                     //Will store our hashed PIN code
                     foreach (byte code in sha256_hash)
