@@ -109,31 +109,31 @@ namespace Api.WebSocket.Models
                         // already logged it.
                         if (WebSocketMessage.TryCreate(messageToSend, _key, out WebSocketMessage webSocketMessage))
                         {
-                            byte[] rawResponse = webSocketMessage.GetRawMessage();
+                            byte[] rawMessage = webSocketMessage.GetRawMessage();
 
-                            int bytesRead = 0;
-                            int bytesToSent = 0;
+                            int bytesSent = 0;
+                            int bytesToSend = 0;
                             bool isEndOfMessage = false;
                             do
                             {
                                 // Chunks are at most MaximumBufferLength bytes; e.g. a 150000-byte
                                 // message goes as 65536, 65536, then 18928 bytes.
-                                if (rawResponse.Length - bytesRead < MaximumBufferLength)
+                                if (rawMessage.Length - bytesSent < MaximumBufferLength)
                                 {
-                                    bytesToSent = rawResponse.Length - bytesRead;
+                                    bytesToSend = rawMessage.Length - bytesSent;
                                 }
                                 else
                                 {
-                                    bytesToSent = MaximumBufferLength;
+                                    bytesToSend = MaximumBufferLength;
                                 }
 
                                 // EndOfMessage is set only on the last chunk so the receiver joins
                                 // the chunks into one message.
-                                isEndOfMessage = bytesRead + bytesToSent == rawResponse.Length;
-                                await _socket.SendAsync(new ArraySegment<byte>(rawResponse, bytesRead, bytesToSent), WebSockets.WebSocketMessageType.Binary, isEndOfMessage, CancellationToken.None);
+                                isEndOfMessage = bytesSent + bytesToSend == rawMessage.Length;
+                                await _socket.SendAsync(new ArraySegment<byte>(rawMessage, bytesSent, bytesToSend), WebSockets.WebSocketMessageType.Binary, isEndOfMessage, CancellationToken.None);
 
-                                bytesRead += bytesToSent;
-                            } while (bytesRead < rawResponse.Length);
+                                bytesSent += bytesToSend;
+                            } while (bytesSent < rawMessage.Length);
                         }
                     }
                     catch (Exception ex)
