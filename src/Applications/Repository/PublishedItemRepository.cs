@@ -442,10 +442,9 @@ namespace Api.Applications.Repository
         internal void GenerateFullApplicationToIniData(PublishedApplication application)
         {
             // new AppN is derived from AppN max and is incremented
-            int appNMax = GetAppNMax();
             // GetAppNMax never returns less than 5. For example, sections App2 and App9 give
             // App10, and only App1 to App3 give App6.
-            int newIndex = appNMax + 1;
+            int newIndex = GetAppNMax() + 1;
 
             application.N = newIndex;
             string newSectionName = application.AppN;
