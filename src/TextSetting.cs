@@ -27,7 +27,7 @@ namespace Api
             if(!int.TryParse(value.Substring(2), 
                              NumberStyles.HexNumber,
                              CultureInfo.InvariantCulture,
-                             out int inputAsint))
+                             out _))
             {
                 return false;
             }
